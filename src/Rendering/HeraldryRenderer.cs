@@ -67,6 +67,8 @@ namespace RalveVex.Rendering
 
         public void UpdatePreview()
         {
+            // Composes the applied Sail selection; Compose's key check keeps unchanged frames cheap.
+            if (HeraldryRuntime.SelectionStore != null) Compose("Sail", HeraldryRuntime.SelectionStore.Sail);
         }
 
         public void Invalidate()

@@ -54,7 +54,7 @@ namespace RalveVex.Rendering
             }
         }
 
-        public static void AuditLoadedPrefabs() {}
+        public static void AuditLoadedPrefabs() { foreach (GameObject prefab in FindVanillaShipPrefabs()) AuditPrefab(prefab.GetComponent<Ship>()); }
 
         public static string NormalizePrefabIdentity(string runtimeName)
         {
