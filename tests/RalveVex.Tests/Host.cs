@@ -15,12 +15,19 @@ static class Host
     /// <summary>Runs the host on a config folder; a string step is a typed line (';' between lines), an Action runs before the next line is read.</summary>
     public static string Run(string config, string[] args, params object[] steps)
     {
-        var output = new StringWriter(); var console = System.Console.Out; System.Console.SetOut(output);
         System.Console.SetIn(new Script(steps.SelectMany(x => x is string s ? s.Split(';').Cast<object>() : new[] { x })));
-        try { Program.Main(new[] { config }.Concat(args).ToArray()); } finally { System.Console.SetOut(console); }
-        Assert.DoesNotContain("[Error", output.ToString());
+        var output = Capture(() => Program.Main(new[] { config }.Concat(args).ToArray()));
+        Assert.DoesNotContain("[Error", output);
+        return output;
+    }
+    /// <summary>What the action prints, the log included.</summary>
+    public static string Capture(Action action)
+    {
+        var output = new StringWriter(); var console = System.Console.Out; System.Console.SetOut(output);
+        try { action(); } finally { System.Console.SetOut(console); }
         return output.ToString();
     }
+    public static readonly BepInEx.Logging.ManualLogSource Log = new BepInEx.Logging.ManualLogSource("Test");
     public static string Run(string config, params object[] steps) => Run(config, new string[0], steps);
     public static string Folder() => Directory.CreateTempSubdirectory("ralvevex").FullName;
     /// <summary>The lines of the output that are one of the given texts, in order.</summary>

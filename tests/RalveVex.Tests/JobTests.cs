@@ -22,19 +22,21 @@ public class JobTests
     {
         var config = Folder(); File.WriteAllText(Path.Combine(config, Plugin.PluginGuid + ".cfg"), "[UI]\nToggleKey = F7\n");
         var registry = Path.Combine(AppContext.BaseDirectory, "Config", "registry.json"); File.Move(registry, registry + ".keep");
-        var console = System.Console.Out; var output = new StringWriter(); System.Console.SetOut(output);
         try
         {
-            EngineLoop.Clear(); Paths.PluginPath = AppContext.BaseDirectory; Paths.ConfigPath = config;
-            var manager = new GameObject("BepInEx_Manager"); manager.AddComponent<Plugin>();
-            Assert.Equal(new[] { "Piece.Awake", "Ship.Awake", "VisEquipment.AttachArmor" }, Harmony.GetAllPatchedMethods().Select(x => x.DeclaringType.Name + "." + x.Name).OrderBy(x => x));
-            Object.Destroy(manager);
+            var output = Capture(() =>
+            {
+                EngineLoop.Clear(); Paths.PluginPath = AppContext.BaseDirectory; Paths.ConfigPath = config;
+                var manager = new GameObject("BepInEx_Manager"); manager.AddComponent<Plugin>();
+                Assert.Equal(new[] { "Piece.Awake", "Ship.Awake", "VisEquipment.AttachArmor" }, Harmony.GetAllPatchedMethods().Select(x => x.DeclaringType.Name + "." + x.Name).OrderBy(x => x));
+                Object.Destroy(manager);
+            });
             Assert.Empty(Harmony.GetAllPatchedMethods().Where(x => Harmony.GetPatchInfo(x).Owners.Contains(Plugin.PluginGuid)));
-            Assert.Contains("[Info   :RalveVex] RalveVex 420.101.3 loaded.", output.ToString()); Assert.DoesNotContain("[Error", output.ToString());
+            Assert.Contains("[Info   :RalveVex] RalveVex 420.101.3 loaded.", output); Assert.DoesNotContain("[Error", output);
             Assert.Empty(JsonUtility.FromJson<HeraldryRegistryDef>(File.ReadAllText(registry)).styles);
             Assert.Contains("ToggleKey = F8", File.ReadAllText(Path.Combine(config, Plugin.PluginGuid + ".cfg")));
         }
-        finally { System.Console.SetOut(console); File.Move(registry + ".keep", registry, true); }
+        finally { File.Move(registry + ".keep", registry, true); }
     }
 
     [Fact]
