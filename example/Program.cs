@@ -18,8 +18,9 @@ public static class Program
     private const long WorldUid = 7301;
     /// <summary>The supported capes and the name of each one's cloth renderer.</summary>
     private static readonly Dictionary<string, string> Capes = new Dictionary<string, string> { { "CapeLinen", "cape1" }, { "CapeDeerHide", "cape2" }, { "CapeTrollHide", "cape2" }, { "CapeWolf", "WolfCape_cloth" }, { "CapeLox", "LoxCape" }, { "CapeFeather", "MageCape" }, { "CapeAsksvin", "Asksvincape" } };
-    public static GameObject PluginObject, Ship, Banner;
-    public static Player LocalPlayer;
+    public static GameObject Ship;
+    private static GameObject _banner;
+    private static Player _player;
     private static GameCamera _camera;
 
     public static int Main(string[] args)
@@ -30,11 +31,11 @@ public static class Program
         if (clanWarfare != null) UseClanWarfare(Path.GetFullPath(clanWarfare));
         EngineLoop.Clear();
         Paths.PluginPath = Path.GetDirectoryName(typeof(RalveVex.Plugin).Assembly.Location); Paths.ConfigPath = Path.GetFullPath(config);
-        PluginObject = new GameObject("BepInEx_Manager"); PluginObject.AddComponent<RalveVex.Plugin>();
+        var manager = new GameObject("BepInEx_Manager"); manager.AddComponent<RalveVex.Plugin>();
         BuildWorld();
         string line;
         while ((line = System.Console.ReadLine()) != null && Execute(line.Trim())) { }
-        Object.Destroy(PluginObject);
+        Object.Destroy(manager);
         return 0;
     }
 
@@ -44,11 +45,11 @@ public static class Program
 
     private static void BuildWorld()
     {
-        new GameObject("ZNet").AddComponent<ZNet>().m_world = new World { m_name = "Heraldry", m_uid = WorldUid };
+        new GameObject("ZNet").AddComponent<ZNet>().m_world = new World { m_uid = WorldUid };
         var scene = new GameObject("ZNetScene").AddComponent<ZNetScene>();
         new GameObject("Chat").AddComponent<Chat>();
         var camera = new GameObject("GameCamera"); camera.transform.position = new Vector3(0, 2, 0); _camera = camera.AddComponent<GameCamera>();
-        var player = new GameObject("Player"); player.AddComponent<VisEquipment>(); LocalPlayer = player.AddComponent<Player>(); LocalPlayer.m_playerID = 9001; Player.m_localPlayer = LocalPlayer;
+        var player = new GameObject("Player"); player.AddComponent<VisEquipment>(); _player = player.AddComponent<Player>(); _player.m_playerID = 9001; Player.m_localPlayer = _player;
         foreach (var cape in Capes)
         {
             var prefab = new GameObject(cape.Key); prefab.SetActive(false);
@@ -59,9 +60,9 @@ public static class Program
         Ship = Networked("Karve(Clone)", new Vector3(0, 2, 10), new Vector3(4, 4, 4), 1);
         Cloth<MeshRenderer>(Ship, "sail", "sail", "Custom/Cloth", "sail_d", 256);
         Ship.AddComponent<Ship>();
-        Banner = Networked("piece_banner01(Clone)", new Vector3(8, 2, 4), new Vector3(1, 2, 1), 2);
-        Cloth<MeshRenderer>(Banner, "cloth", "banner", "Custom/Vegetation", "banner_d", 128);
-        Banner.AddComponent<Piece>();
+        _banner = Networked("piece_banner01(Clone)", new Vector3(8, 2, 4), new Vector3(1, 2, 1), 2);
+        Cloth<MeshRenderer>(_banner, "cloth", "banner", "Custom/Vegetation", "banner_d", 128);
+        _banner.AddComponent<Piece>();
     }
 
     private static GameObject Networked(string name, Vector3 position, Vector3 size, uint id)
@@ -90,8 +91,8 @@ public static class Program
             case "click": GUI.Click(arg); break;
             case "frame": for (var i = arg == "" ? 1 : int.Parse(arg); i > 0; i--) EngineLoop.RunFrame(); break;
             case "screen": foreach (var text in GUI.Screen.DefaultIfEmpty("(nothing drawn)")) System.Console.WriteLine(text); break;
-            case "aim": _camera.transform.forward = arg == "ship" ? Ship.transform.position - _camera.transform.position : arg == "banner" ? Banner.transform.position - _camera.transform.position : new Vector3(0, 1, 0); break;
-            case "equip": LocalPlayer.EquipItem(arg == "none" ? null : ZNetScene.instance.m_prefabs.First(x => x.name == arg).GetComponent<ItemDrop>().m_itemData); break;
+            case "aim": _camera.transform.forward = arg == "ship" ? Ship.transform.position - _camera.transform.position : arg == "banner" ? _banner.transform.position - _camera.transform.position : new Vector3(0, 1, 0); break;
+            case "equip": _player.EquipItem(arg == "none" ? null : ZNetScene.instance.m_prefabs.First(x => x.name == arg).GetComponent<ItemDrop>().m_itemData); break;
             case "chat": Chat.instance.m_focused = arg == "on"; break;
             case "dump": Dump(arg); break;
             default: System.Console.WriteLine("unknown command: " + line); break;
@@ -102,7 +103,7 @@ public static class Program
     /// <summary>Writes slot 0's albedo of the ship, banner or cape, or the panel's last preview, as PNG.</summary>
     private static void Dump(string arg)
     {
-        var words = arg.Split(' ', 2); var owner = words[0] == "ship" ? Ship : words[0] == "banner" ? Banner : words[0] == "cape" ? LocalPlayer.gameObject : null;
+        var words = arg.Split(' ', 2); var owner = words[0] == "ship" ? Ship : words[0] == "banner" ? _banner : words[0] == "cape" ? _player.gameObject : null;
         var texture = (owner == null ? GUI.LastTexture : owner.GetComponentsInChildren<Renderer>().FirstOrDefault()?.sharedMaterial.mainTexture) as Texture2D;
         if (texture == null || words.Length < 2) { System.Console.WriteLine("nothing to dump"); return; }
         var pixels = texture.GetPixels32(); var bytes = new byte[pixels.Length * 4];

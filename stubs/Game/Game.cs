@@ -106,7 +106,7 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
 }
 
-public class World { public string m_name; public long m_uid; }
+public class World { public long m_uid; }
 
 public class ZNet : MonoBehaviour
 {

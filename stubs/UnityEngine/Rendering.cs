@@ -24,7 +24,6 @@ namespace UnityEngine
         public Texture GetTexture(string name) => _textures.TryGetValue(name, out var texture) ? texture : null;
         public void SetTexture(string name, Texture value) => _textures[name] = value;
         public float GetFloat(string name) => _floats.TryGetValue(name, out var value) ? value : 0;
-        public void SetFloat(string name, float value) => _floats[name] = value;
         public string[] GetTexturePropertyNames() => _textures.Keys.ToArray();
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
     }
@@ -60,7 +59,7 @@ namespace UnityEngine
 
     public class Collider : Component { }
     /// <summary>An axis-aligned box around the object's position.</summary>
-    public sealed class BoxCollider : Collider { public Vector3 center { get; set; } public Vector3 size { get; set; } = new Vector3(1, 1, 1); }
+    public sealed class BoxCollider : Collider { public Vector3 size { get; set; } = new Vector3(1, 1, 1); }
     public struct RaycastHit { public Collider collider { get; internal set; } }
 
     public static class Physics
@@ -71,7 +70,7 @@ namespace UnityEngine
             hitInfo = default; var best = maxDistance; direction = direction.normalized;
             foreach (var box in GameObject.All.Where(x => x.activeInHierarchy).SelectMany(x => x.components.OfType<BoxCollider>()))
             {
-                float near = 0, far = best; var low = box.transform.position + box.center - box.size * 0.5f; var high = low + box.size;
+                float near = 0, far = best; var low = box.transform.position - box.size * 0.5f; var high = low + box.size;
                 for (var axis = 0; axis < 3 && near <= far; axis++)
                 {
                     if (Math.Abs(direction[axis]) < 1e-6f) { if (origin[axis] < low[axis] || origin[axis] > high[axis]) far = -1; continue; }

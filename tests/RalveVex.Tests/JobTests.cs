@@ -31,7 +31,7 @@ public class JobTests
                 Assert.Equal(new[] { "Piece.Awake", "Ship.Awake", "VisEquipment.AttachArmor" }, Harmony.GetAllPatchedMethods().Select(x => x.DeclaringType.Name + "." + x.Name).OrderBy(x => x));
                 Object.Destroy(manager);
             });
-            Assert.Empty(Harmony.GetAllPatchedMethods().Where(x => Harmony.GetPatchInfo(x).Owners.Contains(Plugin.PluginGuid)));
+            Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), x => Harmony.GetPatchInfo(x).Owners.Contains(Plugin.PluginGuid));
             Assert.Contains("[Info   :RalveVex] RalveVex 420.101.3 loaded.", output); Assert.DoesNotContain("[Error", output);
             Assert.Empty(JsonUtility.FromJson<HeraldryRegistryDef>(File.ReadAllText(registry)).styles);
             Assert.Contains("ToggleKey = F8", File.ReadAllText(Path.Combine(config, Plugin.PluginGuid + ".cfg")));
