@@ -76,7 +76,7 @@ public abstract class WorldHeraldryTarget:MonoBehaviour,IHeraldryTarget{
  }
  public bool RestoreOriginal(out string reason){
   HeraldrySelection previous;reason=null;
-  if(!Ready(out reason)||!Identity(out long world,out string objectId)){reason="Waiting for world object identity.";return false;}
+  if(!Ready(out reason))return false;if(!Identity(out long world,out string objectId)){reason="Waiting for world object identity.";return false;}
   previous=SavedSelection;
   try{HeraldryRuntime.Saves.SetWorld(world,objectId,Prefab,TargetType,null);}
   catch(Exception e){HeraldryRuntime.Saves.RevertWorldInMemory(world,objectId,Prefab,TargetType,previous);reason=e.Message;return false;}

@@ -28,24 +28,24 @@ namespace RalveVex.UI
         private readonly Dictionary<string, HeraldrySelection> _drafts = new Dictionary<string, HeraldrySelection>();
         private readonly string[] _types = { "Sail", "Banner", "Cape" };
         /// <summary>
-        /// _draftTarget holds the key of the tab and target the current draft was loaded for, in
+        /// _draftTarget holds, per tab, the key of the target that tab's draft was loaded for, in
         /// the form built in DrawWindow.
         /// </summary>
-        private string _draftTarget; private string _message;
+        private readonly Dictionary<string, string> _draftTarget = new Dictionary<string, string>(); private string _message;
 
         public HeraldryWindow(HeraldryRegistry registry, HeraldrySaveManager saves, HeraldryRenderer renderer, HeraldryEmblemLibrary emblems) { _registry = registry; _saves = saves; _renderer = renderer; _emblems = emblems; }
         public void Toggle() { _visible = !_visible; if (_visible) BeginEdit(); }
         /// <summary>
-        /// Opening the panel discards old drafts and clears _draftTarget, so the next draw reloads
-        /// the draft from the current target.
+        /// Opening the panel discards old drafts and clears _draftTarget, so the next draw of each tab
+        /// reloads its draft from the current target.
         /// </summary>
-        private void BeginEdit() { _drafts.Clear(); foreach (var type in _types) _drafts[type] = _saves.Get(type).Clone(); _draftTarget = null; _message = null; }
+        private void BeginEdit() { _drafts.Clear(); foreach (var type in _types) _drafts[type] = _saves.Get(type).Clone(); _draftTarget.Clear(); _message = null; }
         public void Draw() { if (_visible) _window = GUILayout.Window(811024, _window, DrawWindow, "RalveVex"); }
 
         private void DrawWindow(int id)
         {
             GUILayout.BeginHorizontal();
-            for (var i = 0; i < _types.Length; i++) if (GUILayout.Toggle(_tab == i, _types[i], GUI.skin.button, GUILayout.Width(110))) _tab = i;
+            for (var i = 0; i < _types.Length; i++) if (GUILayout.Toggle(_tab == i, _types[i], GUI.skin.button, GUILayout.Width(110))) { if (_tab != i) _message = null; _tab = i; }
             GUILayout.EndHorizontal();
             var type = _types[_tab];
             GUILayout.Label("EMBLEM LIBRARY: " + _emblems.Count + " | ClanWarfare + local Emblems");
@@ -58,7 +58,7 @@ namespace RalveVex.UI
             // selected ship to another changes the id part, so the draft is reloaded from that
             // ship's saved selection and unapplied edits are dropped.
             var key = type + "|" + (target == null ? "none" : ((UnityEngine.Object)target).GetInstanceID() + "|" + target.DisplayName);
-            if (_draftTarget != key) { _draftTarget = key; _drafts[type] = (target?.SavedSelection ?? _saves.Get(type)).Clone(); _message = null; }
+            if (!_draftTarget.TryGetValue(type, out var loaded) || loaded != key) { _draftTarget[type] = key; _drafts[type] = (target?.SavedSelection ?? _saves.Get(type)).Clone(); _message = null; }
             var styles = _registry.Styles(type).ToArray();
             if (type == "Sail")
             {

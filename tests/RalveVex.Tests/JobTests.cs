@@ -59,10 +59,11 @@ public class JobTests
     public void SailApplyPaintsSavesAndComesBackAfterRestartUntilRestored()
     {
         var config = Folder(); var save = Path.Combine(config, "RalveVex", "player-heraldry.json"); var png = Path.Combine(config, "sail.png");
-        var output = Run(config, TargetShip, Open, "click Apply;frame;dump ship " + png, (Action)(() => Assert.NotEqual(Placeholder, Center(png))));
+        // The emblem edit is kept across a switch to the Banner tab and back.
+        var output = Run(config, TargetShip, Open, "click 7;frame;click Banner;frame;click Sail;frame;click Apply;frame;dump ship " + png, (Action)(() => Assert.NotEqual(Placeholder, Center(png))));
         Assert.Contains("(RalveVex_Sail_sail_d)", output);
         var saved = JsonUtility.FromJson<PlayerHeraldrySave>(File.ReadAllText(save)).worldAssignments.Single();
-        Assert.Equal(("7301:1", "Karve", "Sail"), (saved.objectId, saved.prefabName, saved.objectType));
+        Assert.Equal(("7301:1", "Karve", "Sail", "diamond"), (saved.objectId, saved.prefabName, saved.objectType, saved.selection.emblemId));
         output = Run(config, "frame;dump ship " + png, (Action)(() => Assert.NotEqual(Placeholder, Center(png))), TargetShip, Open, "click Restore Original;frame;dump ship " + png);
         Assert.Contains("Sail Reapply: Karve", output); Assert.EndsWith("(sail_d)", output.Trim());
         Assert.Equal(Placeholder, Center(png)); Assert.Empty(JsonUtility.FromJson<PlayerHeraldrySave>(File.ReadAllText(save)).worldAssignments);
