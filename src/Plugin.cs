@@ -6,7 +6,6 @@
  * preview, and OnGUI draws the panel. OnDestroy unwinds in reverse: world targets are restored,
  * patches removed, statics cleared and the renderer and emblem library disposed.
  */
-using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using RalveVex.Assets;

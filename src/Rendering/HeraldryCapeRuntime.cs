@@ -8,7 +8,6 @@
  * caller-driven paths; Apply and Remove write the save store and roll it back in memory if the
  * write throws.
  */
-using BepInEx;
 using RalveVex.Core;
 using HarmonyLib;
 using System;

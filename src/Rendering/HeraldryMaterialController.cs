@@ -7,7 +7,6 @@
  * reach the unpainted look. HeraldryAlbedo picks which texture property on a material holds the
  * fabric colour.
  */
-using RalveVex.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;

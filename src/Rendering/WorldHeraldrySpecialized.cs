@@ -7,7 +7,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RalveVex.Core;
 using HarmonyLib;
 using UnityEngine;
 
