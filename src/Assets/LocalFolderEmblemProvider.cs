@@ -90,7 +90,7 @@ public sealed class ClanWarfareEmblemProvider : IHeraldryEmblemProvider {
  public IEnumerable<HeraldryEmblemDef> Load(string sharedRoot, ManualLogSource log){
   // Finds the ClanWarfare assembly by probing every loaded assembly for the cache type, and
   // returns nothing when it is absent so the local sources still run.
-  var asm=System.Linq.Enumerable.FirstOrDefault(AppDomain.CurrentDomain.GetAssemblies(),x=>x.GetType("EvtavelClanWarfare.UI.LocalEmblemCache",false)!=null);
+  var asm=AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(x=>x.GetType("EvtavelClanWarfare.UI.LocalEmblemCache",false)!=null);
   if(asm==null)return Array.Empty<HeraldryEmblemDef>();
   var t=asm.GetType("EvtavelClanWarfare.UI.LocalEmblemCache",false);
   if(t==null)return Array.Empty<HeraldryEmblemDef>();
@@ -130,12 +130,12 @@ public sealed class HeraldryEmblemLibrary : IDisposable {
  public string SharedPath { get { return _sharedRoot; } }
  public string PrimaryPath { get { return _adjacentProvider.FolderPath; } }
  public int Count { get; private set; }
- private readonly BepInEx.Logging.ManualLogSource _log;
+ private readonly ManualLogSource _log;
  private readonly HeraldryRegistry _registry;
  private readonly bool _clanProviderAvailable;
  private readonly DllAdjacentEmblemProvider _adjacentProvider=new DllAdjacentEmblemProvider();
  private readonly List<Texture2D> _ownedTextures=new List<Texture2D>();
- public HeraldryEmblemLibrary(string configPath,HeraldryRegistry registry,BepInEx.Logging.ManualLogSource log){
+ public HeraldryEmblemLibrary(string configPath,HeraldryRegistry registry,ManualLogSource log){
   // A failure to create the shared root propagates out of the constructor, unlike the
   // plugin-adjacent folder, whose failure is only logged.
   _sharedRoot=Path.Combine(configPath,"Evtavel","Heraldry","Emblems");_registry=registry;_log=log;
@@ -143,7 +143,7 @@ public sealed class HeraldryEmblemLibrary : IDisposable {
   try{Directory.CreateDirectory(_adjacentProvider.FolderPath);}catch(Exception e){_log.LogWarning("Heraldry DLL-adjacent Emblems folder could not be created: "+e.GetType().Name);}
   // Checked once; it affects only the log messages, while ClanWarfareEmblemProvider probes again
   // on every Reload.
-  _clanProviderAvailable=System.Linq.Enumerable.Any(AppDomain.CurrentDomain.GetAssemblies(),x=>x.GetType("EvtavelClanWarfare.UI.LocalEmblemCache",false)!=null);
+  _clanProviderAvailable=AppDomain.CurrentDomain.GetAssemblies().Any(x=>x.GetType("EvtavelClanWarfare.UI.LocalEmblemCache",false)!=null);
   Reload();
   if(!_clanProviderAvailable)_log.LogInfo("ClanWarfare integration: unavailable, using local Heraldry emblems");
  }

@@ -35,7 +35,7 @@ namespace RalveVex.Rendering
         public static void Overlay(Color32[] pixels, int width, int height, Color32[] art, int artWidth, int artHeight, HeraldryProfileDef profile, float scale)
         {
             int grid = Math.Max(1, profile.styleGrid);
-            double span = System.Math.Max(0.001, profile.uvMaxX - profile.uvMinX), uvHeight = System.Math.Max(0.001, profile.uvMaxY - profile.uvMinY);
+            double span = Math.Max(0.001, profile.uvMaxX - profile.uvMinX), uvHeight = Math.Max(0.001, profile.uvMaxY - profile.uvMinY);
             // aspect is the painted region's width over its height in pixels. Example: a 1024×1024
             // texture with a UV rectangle 0.5 wide and 1 tall gives 0.5.
             double aspect = profile.surfaceAspect > 0f ? profile.surfaceAspect : span * width / (uvHeight * height);

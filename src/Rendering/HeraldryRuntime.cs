@@ -42,7 +42,7 @@ namespace RalveVex.Rendering
             }
         }
 
-        public static System.Collections.Generic.IEnumerable<GameObject> FindVanillaShipPrefabs()
+        public static IEnumerable<GameObject> FindVanillaShipPrefabs()
         {
             ZNetScene scene = ZNetScene.instance;
             if (scene == null || scene.m_prefabs == null) yield break;
