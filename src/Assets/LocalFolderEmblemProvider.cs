@@ -44,13 +44,12 @@ public sealed class LocalFolderEmblemProvider : IHeraldryEmblemProvider {
    // portable is "Flags/red_lion", and parts is ["Flags","red_lion.png"]. The prefix length
    // matches because ScanFolders returns paths under the full form of the root.
    string rel=path.Substring(Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar).Length).TrimStart(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar),portable=Path.ChangeExtension(rel,null).Replace(Path.DirectorySeparatorChar,'/').Replace(Path.AltDirectorySeparatorChar,'/');string[] parts=rel.Split(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar);
-   string emblemId=portable;
    // The ID always comes from the file's location; a differing id in the sidecar is only logged.
    if(meta!=null&&!string.IsNullOrWhiteSpace(meta.id)&&meta.id!=portable)log.LogWarning("Heraldry ID override ignored; using portable PNG-relative ID: "+portable);
    // Non-blank sidecar values win. Otherwise the name is Pretty(ID), and the category is the first
    // subfolder, or "Clans"/"Custom" by source for files at the root. With no sidecar the emblem is
    // enabled.
-   defs.Add(new HeraldryEmblemDef{emblemId=emblemId,displayName=meta!=null&&!string.IsNullOrWhiteSpace(meta.displayName)?meta.displayName.Trim():Pretty(emblemId),category=meta!=null&&!string.IsNullOrWhiteSpace(meta.category)?meta.category.Trim():(parts.Length>1?parts[0]:(source=="ClanWarfare"?"Clans":"Custom")),source=source,enabled=meta==null||meta.enabled,texturePath=Path.GetFullPath(path),ownsTexture=true});
+   defs.Add(new HeraldryEmblemDef{emblemId=portable,displayName=meta!=null&&!string.IsNullOrWhiteSpace(meta.displayName)?meta.displayName.Trim():Pretty(portable),category=meta!=null&&!string.IsNullOrWhiteSpace(meta.category)?meta.category.Trim():(parts.Length>1?parts[0]:(source=="ClanWarfare"?"Clans":"Custom")),source=source,enabled=meta==null||meta.enabled,texturePath=Path.GetFullPath(path),ownsTexture=true});
   }catch(Exception e){log.LogWarning("Skipped invalid Heraldry PNG "+Path.GetFileName(path)+": "+e.GetType().Name);}}
   return defs;
  }

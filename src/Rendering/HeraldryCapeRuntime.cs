@@ -134,7 +134,7 @@ namespace RalveVex.Rendering
             if (visuals == null || (int)CurrentHash.GetValue(visuals) != prefab.GetStableHashCode() || roots.Length == 0) { reason = "Waiting for the equipped cape visual."; return false; }
             // Inactive children are included. Only renderers that have a mesh and the expected
             // cloth name are kept, with duplicates removed.
-            renderers.AddRange(roots.SelectMany(x => x.GetComponentsInChildren<SkinnedMeshRenderer>(true)).Where(x => x.sharedMesh != null && x.name == ClothRenderers[prefab]).Cast<Renderer>().Distinct());
+            renderers.AddRange(roots.SelectMany(x => x.GetComponentsInChildren<SkinnedMeshRenderer>(true)).Where(x => x.sharedMesh != null && x.name == ClothRenderers[prefab]).Distinct());
             // At least one material must expose a texture that HeraldryAlbedo recognizes;
             // otherwise there is nothing to composite onto.
             if (!renderers.Any(x => x.sharedMaterials.Any(m => m != null && HeraldryAlbedo.Property(m) != null))) { reason = "No supported skinned cape albedo material was found."; return false; }

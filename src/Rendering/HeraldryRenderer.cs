@@ -199,7 +199,6 @@ namespace RalveVex.Rendering
                 emblemPixels = _composedTexture.GetPixels32();
                 Color32[] alpha = _emblemMask.GetPixels32();
                 for (int i = 0; i < emblemPixels.Length; i++) emblemPixels[i].a = alpha[i].a;
-                emblemWidth = emblemHeight = Size;
                 int minX = Size, minY = Size, maxX = -1, maxY = -1;
                 // Finds the bounding box of covered pixels; with none, maxX stays -1 below minX
                 // and no overlay is produced.

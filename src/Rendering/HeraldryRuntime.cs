@@ -64,10 +64,9 @@ namespace RalveVex.Rendering
             return runtimeName.Substring(0, runtimeName.Length - suffix.Length);
         }
 
-        public static Core.HeraldryProfileDef ProfileForShip(string instanceName)
+        public static Core.HeraldryProfileDef ProfileForShip(string prefabName)
         {
-            if (string.IsNullOrEmpty(instanceName) || Compositor == null) return null;
-            string prefabName = instanceName;
+            if (string.IsNullOrEmpty(prefabName) || Compositor == null) return null;
             Core.HeraldryRegistry registry = Compositor.Registry;
             // Ship variants and vehicle pieces must never inherit a Sail signature match.
             return registry.Styles("Sail").Select(x => registry.Profile(x.profileId)).FirstOrDefault(x => x != null && x.prefabName == prefabName);

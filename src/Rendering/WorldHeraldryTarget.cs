@@ -63,11 +63,9 @@ public abstract class WorldHeraldryTarget:MonoBehaviour,IHeraldryTarget{
   return true;
  }
  public bool Apply(HeraldrySelection selection,out string reason){
-  HeraldrySelection previous;
-  reason=null;
   if(!CanApply(out reason)||!HeraldryRuntime.Compositor.Registry.ValidateTarget(TargetType,Prefab,selection)){reason??="Select an available emblem and valid style.";return false;}
   if(!Resolve(out var surfaces,out reason)||!ApplyVisual(surfaces,selection,out reason))return false;
-  Identity(out long world,out string objectId);previous=SavedSelection;
+  Identity(out long world,out string objectId);var previous=SavedSelection;
   try{HeraldryRuntime.Saves.SetWorld(world,objectId,Prefab,TargetType,selection);}
   catch(Exception e){Materials.Restore();_appliedKey=null;HeraldryRuntime.Saves.RevertWorldInMemory(world,objectId,Prefab,TargetType,previous);reason="Heraldry save failed: "+e.Message;Refresh();return false;}
   _appliedKey=HeraldryRuntime.Compositor.SelectionKey(TargetType,selection);
@@ -75,9 +73,8 @@ public abstract class WorldHeraldryTarget:MonoBehaviour,IHeraldryTarget{
   return true;
  }
  public bool RestoreOriginal(out string reason){
-  HeraldrySelection previous;reason=null;
   if(!Ready(out reason))return false;if(!Identity(out long world,out string objectId)){reason="Waiting for world object identity.";return false;}
-  previous=SavedSelection;
+  var previous=SavedSelection;
   try{HeraldryRuntime.Saves.SetWorld(world,objectId,Prefab,TargetType,null);}
   catch(Exception e){HeraldryRuntime.Saves.RevertWorldInMemory(world,objectId,Prefab,TargetType,previous);reason=e.Message;return false;}
   Restore();
