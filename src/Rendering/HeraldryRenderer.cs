@@ -118,7 +118,7 @@ namespace RalveVex.Rendering
                     else if (Math.Abs(u - 0.13f) < 0.035f || Math.Abs(u - 0.87f) < 0.035f) c = ToColor(secondary);
                     // Mirroring copies from the left half of the same row, which this row has
                     // already filled, so column 100 takes the colour of column 27.
-                    if (profile.mirrorU && u > 0.5f) c = fallback[y * Size + (127 - x)];
+                    if (profile.mirrorU && u > 0.5f) c = fallback[y * Size + (Size - 1 - x)];
                     fallback[y * Size + x] = c;
                 }
             }
